@@ -1,6 +1,3 @@
-using DevComponents.DotNetBar;
-using OpenVPN;
-
 namespace calmeVik.VPNClient
 {
     #region IVPNClientCommon Interface

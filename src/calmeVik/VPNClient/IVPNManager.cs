@@ -1,5 +1,4 @@
 using System;
-using DevComponents.DotNetBar;
 
 namespace calmeVik.VPNClient
 {

@@ -1,0 +1,6 @@
+namespace calmeVik.Helpers
+{
+    public class GeneralHelper
+    {
+    }
+}
