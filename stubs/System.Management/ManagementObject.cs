@@ -83,6 +83,7 @@ namespace System.Management
             foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
             {
                 IPInterfaceProperties props = nic.GetIPProperties();
+                IPv4InterfaceProperties ipv4Props = props.GetIPv4Properties();
                 UnicastIPAddressInformation[] ipv4 = props.UnicastAddresses.Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork).ToArray();
                 string[] gateways = props.GatewayAddresses.Select(g => g.Address.ToString()).ToArray();
                 string[] dns = props.DnsAddresses.Select(a => a.ToString()).ToArray();
@@ -91,7 +92,7 @@ namespace System.Management
                 ManagementObject adapter = new ManagementObject();
                 adapter["SettingID"] = nic.Id;
                 adapter["Description"] = nic.Description;
-                adapter["DHCPEnabled"] = props.GetIPv4Properties() != null && props.GetIPv4Properties().IsDhcpEnabled;
+                adapter["DHCPEnabled"] = ipv4Props != null && ipv4Props.IsDhcpEnabled;
                 adapter["IPAddress"] = ipv4.Select(a => a.Address.ToString()).ToArray();
                 adapter["IPSubnet"] = ipv4.Select(a => a.IPv4Mask.ToString()).ToArray();
                 adapter["DefaultIPGateway"] = gateways;
