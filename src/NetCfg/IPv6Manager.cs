@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using calmeVik.Helpers;
 using NetCfg.Interfaces;
@@ -70,7 +71,13 @@ namespace NetCfg
                 netCfgLock = (INetCfgLock)comInstance;
 
                 if (!AcquireWriteLock())
+                {
+                    Marshal.ReleaseComObject(comInstance);
+                    comInstance = null;
+                    netCfg = null;
+                    netCfgLock = null;
                     return false;
+                }
             }
 
             netCfg.Initialize(IntPtr.Zero);
@@ -95,11 +102,12 @@ namespace NetCfg
 
         /// <summary>
         /// Waits up to 500 ms; "DisableIPv6Traffic" is the name reported to other clients as the
-        /// lock holder. Only a result of 1 counts as failure.
+        /// lock holder. Only S_OK (0) counts as success: S_FALSE (1) means another client holds the
+        /// lock, and an error code such as missing administrator rights is a failure too.
         /// </summary>
         static bool AcquireWriteLock()
         {
-            return (netCfgLock.AcquireWriteLock(500, "DisableIPv6Traffic", IntPtr.Zero) != 1);
+            return (netCfgLock.AcquireWriteLock(500, "DisableIPv6Traffic", IntPtr.Zero) == 0);
         }
 
 
@@ -178,22 +186,27 @@ namespace NetCfg
                 if (!Initialize(true))
                     return;
 
-                var bindings = GetIPv6Bindings();
-
-                foreach (var binding in bindings)
+                try
                 {
-                    string path = binding.TokenPath;
+                    var bindings = GetIPv6Bindings();
 
-                    if (backup.ContainsKey(path))
+                    foreach (var binding in bindings)
                     {
-                        binding.Enable(backup[path]);
+                        string path = binding.TokenPath;
+
+                        if (backup.ContainsKey(path))
+                        {
+                            binding.Enable(backup[path]);
+                        }
                     }
+
+                    // Changes made through Enable take effect only after Apply.
+                    netCfg.Apply();
                 }
-
-                // Changes made through Enable take effect only after Apply.
-                netCfg.Apply();
-
-                Uninitialize();
+                finally
+                {
+                    Uninitialize();
+                }
             }
         }
 
@@ -207,16 +220,21 @@ namespace NetCfg
                 if (!Initialize(true))
                     return;
 
-                var bindings = GetIPv6Bindings();
-
-                foreach (var binding in bindings)
+                try
                 {
-                    binding.Enable(false);
+                    var bindings = GetIPv6Bindings();
+
+                    foreach (var binding in bindings)
+                    {
+                        binding.Enable(false);
+                    }
+
+                    netCfg.Apply();
                 }
-
-                netCfg.Apply();
-
-                Uninitialize();
+                finally
+                {
+                    Uninitialize();
+                }
             }
         }
     }

@@ -265,12 +265,12 @@ namespace NetCfg
                             ushort[] gatewaysMetric = networkCard["GatewayCostMetric"] as ushort[];
                             List<string> newGateways = new List<string>();
                             List<ushort> newGatewaysMetric = new List<ushort>();
-                            for (int i = 0; i < gateways.Length; i++)
+                            for (int i = 0; gateways != null && i < gateways.Length; i++)
                             {
                                 if (manualGateways.Contains<string>(gateways[i]))
                                 {
                                     newGateways.Add(gateways[i]);
-                                    if (gatewaysMetric[i] == 0)
+                                    if (gatewaysMetric == null || i >= gatewaysMetric.Length || gatewaysMetric[i] == 0)
                                     {
                                         newGatewaysMetric.Add(1);
                                     }

@@ -61,11 +61,10 @@ namespace NetCfg
             try
             {
                 XmlSerializer deserializer = new XmlSerializer(typeof(SmartDNSAdapters));
-                FileStream readStream = new FileStream(BackupFilePath, FileMode.Open);
-
-                SmartDNSAdapters s = (SmartDNSAdapters)deserializer.Deserialize(readStream);
-                readStream.Dispose();
-                return s;
+                using (FileStream readStream = new FileStream(BackupFilePath, FileMode.Open))
+                {
+                    return (SmartDNSAdapters)deserializer.Deserialize(readStream);
+                }
             }
             catch
             {

@@ -160,7 +160,7 @@ namespace NetMon
         {
             foreach (KeyValuePair<string, NiStatusRecord> pair in _status)
             {
-                yield return pair.Value;
+                yield return pair.Value.Interface;
             }
         }
     }

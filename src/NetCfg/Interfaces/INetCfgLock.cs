@@ -8,7 +8,8 @@ namespace NetCfg.Interfaces
     [ComVisible(true)]
     internal interface INetCfgLock {
         [PreserveSig]
-        int AcquireWriteLock([In][MarshalAs(UnmanagedType.I8)] ulong cmsTimeout, [In][MarshalAs(UnmanagedType.LPWStr)] string pszwClientDescription, IntPtr ppszwClientDescription);
+        int AcquireWriteLock([In][MarshalAs(UnmanagedType.U4)] uint cmsTimeout, [In][MarshalAs(UnmanagedType.LPWStr)] string pszwClientDescription, IntPtr ppszwClientDescription);
+        [PreserveSig]
         int ReleaseWriteLock();
         [PreserveSig]
         int IsWriteLocked([Out][MarshalAs(UnmanagedType.LPWStr)] string ppszwClientDescription);

@@ -21,6 +21,7 @@ namespace calmeVik.VPNClient
             }
 
             RegistryKey rkRoot = rk.OpenSubKey(keyPath, true);
+            rk.Close();
             if (rkRoot == null) return;
 
             foreach (string rkId in rkRoot.GetSubKeyNames())
@@ -34,6 +35,7 @@ namespace calmeVik.VPNClient
                 if (value.StartsWith(PrototypeNamePrefix))
                     rkRoot.DeleteSubKeyTree(rkId);
             }
+            rkRoot.Close();
         }
 
         static private void ClearConnections()
@@ -48,6 +50,7 @@ namespace calmeVik.VPNClient
                     rkConn.DeleteValue(connName);
                 }
             }
+            rkConn.Close();
         }
 
         static private void ClearWpad()

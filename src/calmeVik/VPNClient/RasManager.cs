@@ -49,7 +49,12 @@ namespace calmeVik.VPNClient
             WriteLogs("Connect-RasManager - pas1");
             RemoveConnection();
             WriteLogs("Connect-RasManager - pas2");
-            this.CreateConnection(server);
+            if (!this.CreateConnection(server))
+            {
+                this.VPNLog(this, new VPNLogEventArgs("Could not add the connection to the user phone book"));
+                this.VPNNotConnected(this, null);
+                return;
+            }
             WriteLogs("Connect-RasManager - pas3");
             this.dialer.Credentials = new NetworkCredential(user, pass);
             WriteLogs("Connect-RasManager - pas4");
@@ -102,7 +107,7 @@ namespace calmeVik.VPNClient
 
         private void dialer_Error(object sender, ErrorEventArgs e)
         {
-            this.VPNLog(sender, new VPNLogEventArgs("Dialer_Error: " + e.ToString()));
+            this.VPNLog(sender, new VPNLogEventArgs("Dialer_Error: " + e.GetException().Message));
         }
 
         private void dialer_DialCompleted(object sender, DialCompletedEventArgs e)
