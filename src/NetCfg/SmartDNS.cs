@@ -18,7 +18,7 @@ namespace NetCfg
     internal class SmartDNS
     {
         private const string PREFERRED_DNS = "1.2.3.4";
-        private const string ALTERNATED_DNS = "91.239.100.100";
+        private const string ALTERNATE_DNS = "91.239.100.100";
         private Logger logger = new Logger();
         private string appName = Assembly.GetExecutingAssembly().GetName().Name;
         private string appPath = Application.ExecutablePath.ToString();
@@ -82,16 +82,16 @@ namespace NetCfg
 
         private void ForceRememberDnsServers()
         {
-            foreach (ManagementBaseObject obj2 in new ManagementClass("Win32_NetworkAdapterConfiguration").GetInstances())
+            foreach (ManagementObject networkCard in new ManagementClass("Win32_NetworkAdapterConfiguration").GetInstances())
             {
-                string[] strArray = ((ManagementObject) obj2)["DNSServerSearchOrder"] as string[];
-                if (strArray != null)
+                string[] dnsServerSearchOrder = networkCard["DNSServerSearchOrder"] as string[];
+                if (dnsServerSearchOrder != null)
                 {
-                    foreach (string str in strArray)
+                    foreach (string dnsServer in dnsServerSearchOrder)
                     {
-                        if (((!string.IsNullOrWhiteSpace(str) && (str != "1.2.3.4")) && (str != "91.239.100.100")) && !this.dnsServers.Contains(str))
+                        if (((!string.IsNullOrWhiteSpace(dnsServer) && (dnsServer != PREFERRED_DNS)) && (dnsServer != ALTERNATE_DNS)) && !this.dnsServers.Contains(dnsServer))
                         {
-                            this.dnsServers.Add(str);
+                            this.dnsServers.Add(dnsServer);
                         }
                     }
                 }
@@ -103,7 +103,7 @@ namespace NetCfg
                     foreach (IPAddress address in networkInterface.GetIPProperties().DnsAddresses)
                     {
                         string item = address.ToString();
-                        if (((!string.IsNullOrWhiteSpace(item) && (item != "1.2.3.4")) && (item != "91.239.100.100")) && !this.dnsServers.Contains(item))
+                        if (((!string.IsNullOrWhiteSpace(item) && (item != PREFERRED_DNS)) && (item != ALTERNATE_DNS)) && !this.dnsServers.Contains(item))
                         {
                             this.dnsServers.Add(item);
                         }
@@ -134,18 +134,18 @@ namespace NetCfg
 
         private static string[] GetManualGateways(string adaptorId)
         {
-            string[] strArray = (string[]) Registry.GetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\services\\Tcpip\\Parameters\\Interfaces\\" + adaptorId, "DefaultGateway", null);
-            if ((strArray == null) || (strArray.Length == 0))
+            string[] gateways = (string[]) Registry.GetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\services\\Tcpip\\Parameters\\Interfaces\\" + adaptorId, "DefaultGateway", null);
+            if ((gateways == null) || (gateways.Length == 0))
             {
                 return null;
             }
-            return strArray;
+            return gateways;
         }
 
         private static bool IsManualDNSEnabled(string adaptorId)
         {
-            string str = (string) Registry.GetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\services\\Tcpip\\Parameters\\Interfaces\\" + adaptorId, "NameServer", null);
-            return !string.IsNullOrWhiteSpace(str);
+            string nameServer = (string) Registry.GetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\services\\Tcpip\\Parameters\\Interfaces\\" + adaptorId, "NameServer", null);
+            return !string.IsNullOrWhiteSpace(nameServer);
         }
 
         public static void RestoreFromBackup()
@@ -160,8 +160,8 @@ namespace NetCfg
 
         private void StartLogger()
         {
-            string str = this.appPath.Substring(0, this.appPath.Length - this.appName.Length - 4) + @"debug.txt";
-            logger.filePath = str;
+            string filePath = this.appPath.Substring(0, this.appPath.Length - this.appName.Length - 4) + @"debug.txt";
+            logger.filePath = filePath;
         }
 
         public void StepConnected()
@@ -219,7 +219,7 @@ namespace NetCfg
                     ManagementBaseObject newDNS = networkCard.GetMethodParameters("SetDNSServerSearchOrder");
                     if (newDNS != null)
                     {
-                        newDNS["DNSServerSearchOrder"] = new string[] { "1.2.3.4", "91.239.100.100" };
+                        newDNS["DNSServerSearchOrder"] = new string[] { PREFERRED_DNS, ALTERNATE_DNS };
                         networkCard.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
                         this.VPNLog(null, new VPNLogEventArgs("[SmartDNS] Set DNS to 1.2.3.4 for \"" + adaptor.Description + "\""));
                     }
