@@ -39,15 +39,15 @@ namespace NetCfg
                 }
                 catch (Exception ex)
                 {
-                    Logger Logger = new Logger();
+                    Logger logger = new Logger();
                     string ProgramName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;//找出正在执行的程序
                     string ProgramPath = System.Windows.Forms.Application.ExecutablePath.ToString();//获取 当前应用程序的路径
                     // Strips "<assembly name>.exe" from the executable path. Example:
                     // "C:\App\Foo.exe" (14 chars) with name "Foo" gives Substring(0, 14-3-4) =
                     // "C:\App\".
                     string filepath = ProgramPath.Substring(0, ProgramPath.Length - ProgramName.Length - 4) + "debug.txt";
-                    Logger.filePath = filepath;
-                    Logger.log("error: wrong binding.TokenPath is :" + tempPath + Environment.NewLine + "wrong binding.IsEnabled is :" + tempBool.ToString() + Environment.NewLine
+                    logger.filePath = filepath;
+                    logger.log("error: wrong binding.TokenPath is :" + tempPath + Environment.NewLine + "wrong binding.IsEnabled is :" + tempBool.ToString() + Environment.NewLine
                      + "error message is :" + ex.Message);
                 }
                
@@ -127,10 +127,10 @@ namespace NetCfg
 
             INetCfgClass queryNetCfgClass = objQueryClass as INetCfgClass;
 
-            object objEnumpNetCfgComponent = new object();
-            hr = queryNetCfgClass.EnumComponents(out objEnumpNetCfgComponent);
+            object objEnumNetCfgComponent = new object();
+            hr = queryNetCfgClass.EnumComponents(out objEnumNetCfgComponent);
 
-            IEnumNetCfgComponent enumNetCfgComponent = objEnumpNetCfgComponent as IEnumNetCfgComponent;
+            IEnumNetCfgComponent enumNetCfgComponent = objEnumNetCfgComponent as IEnumNetCfgComponent;
 
             enumNetCfgComponent.Reset();
             object objNetCfgComponent = new object();

@@ -61,22 +61,22 @@ namespace calmeVik.Models
 
 		public static string GetStringValue(Enum value)
 		{
-			string text = null;
+			string stringValue = null;
 			Type type = value.GetType();
 			if (Protocol._stringValues.ContainsKey(value))
 			{
-				text = (Protocol._stringValues[value] as StringValueAttribute).Value;
+				stringValue = (Protocol._stringValues[value] as StringValueAttribute).Value;
 			}
 			else
 			{
-				StringValueAttribute[] array = type.GetField(value.ToString()).GetCustomAttributes(typeof(StringValueAttribute), false) as StringValueAttribute[];
-				if (array.Length > 0)
+				StringValueAttribute[] attributes = type.GetField(value.ToString()).GetCustomAttributes(typeof(StringValueAttribute), false) as StringValueAttribute[];
+				if (attributes.Length > 0)
 				{
-					Protocol._stringValues.Add(value, array[0]);
-					text = array[0].Value;
+					Protocol._stringValues.Add(value, attributes[0]);
+					stringValue = attributes[0].Value;
 				}
 			}
-			return text;
+			return stringValue;
 		}
 	}
 }

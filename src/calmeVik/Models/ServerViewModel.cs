@@ -35,7 +35,7 @@ namespace calmeVik.Models
 
 		private string serverFreePercent;
 
-		private string fasterstServer;
+		private string fastestServer;
 
 		private string groupBy;
 
@@ -213,11 +213,11 @@ namespace calmeVik.Models
 		{
 			get
 			{
-				return this.fasterstServer;
+				return this.fastestServer;
 			}
 			set
 			{
-				this.fasterstServer = value;
+				this.fastestServer = value;
 			}
 		}
 
