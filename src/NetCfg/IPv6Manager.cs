@@ -41,7 +41,7 @@ namespace NetCfg
                 {
                     Logger logger = new Logger();
                     string ProgramName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;//找出正在执行的程序
-                    string ProgramPath = System.Windows.Forms.Application.ExecutablePath.ToString();//获取 当前应用程序的路径
+                    string ProgramPath = System.Windows.Forms.Application.ExecutablePath;//获取 当前应用程序的路径
                     // Strips "<assembly name>.exe" from the executable path. Example:
                     // "C:\App\Foo.exe" (14 chars) with name "Foo" gives Substring(0, 14-3-4) =
                     // "C:\App\".

@@ -21,7 +21,7 @@ namespace NetCfg
         private const string ALTERNATE_DNS = "91.239.100.100";
         private Logger logger = new Logger();
         private string appName = Assembly.GetExecutingAssembly().GetName().Name;
-        private string appPath = Application.ExecutablePath.ToString();
+        private string appPath = Application.ExecutablePath;
         private SmartDNSAdapters adaptors;
         private List<string> dnsServers;
 

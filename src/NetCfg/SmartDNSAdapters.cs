@@ -37,7 +37,7 @@ namespace NetCfg
         static SmartDNSAdapters()
         {
             string ProgramName = Assembly.GetExecutingAssembly().GetName().Name;//找出正在执行的程序
-            string ProgramPath = Application.ExecutablePath.ToString();//获取 当前应用程序的路径
+            string ProgramPath = Application.ExecutablePath;//获取 当前应用程序的路径
             BackupFilePath = ProgramPath.Substring(0, ProgramPath.Length - ProgramName.Length - 4) + "SmartDNSAdaptersBackup.xml";
         }
 

@@ -28,7 +28,7 @@ namespace valdeLor
         Logger logger = new Logger();
         calmeVik.Helpers.GeneralHelper helper = new calmeVik.Helpers.GeneralHelper();
         private string appName = Assembly.GetExecutingAssembly().GetName().Name;
-        private string appPath = System.Windows.Forms.Application.ExecutablePath.ToString();
+        private string appPath = System.Windows.Forms.Application.ExecutablePath;
 
         #region protocols
         private const string L2TP = "Fast/Strong Encryption (L2TP)";

@@ -17,7 +17,7 @@ namespace calmeVik.VPNClient
     {
         private Logger logger = new Logger();
         private string appName = Assembly.GetExecutingAssembly().GetName().Name;
-        private string appPath = System.Windows.Forms.Application.ExecutablePath.ToString();
+        private string appPath = System.Windows.Forms.Application.ExecutablePath;
         private int _debugLevelNew = 0;
         public int DebugLevelNew
         { get { return _debugLevelNew; } set { _debugLevelNew = value; } }
@@ -404,7 +404,6 @@ namespace calmeVik.VPNClient
 
         private static string LocateTempVPNConfig()
         {
-            string curDirPath = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
             string tempFolder = System.IO.Path.GetTempPath() + "tempvpncfg\\";
             System.IO.Directory.CreateDirectory(tempFolder);
 
@@ -427,7 +426,7 @@ namespace calmeVik.VPNClient
         private void StartLogger()
         {
             string appName = Assembly.GetExecutingAssembly().GetName().Name;
-            string fullPath = System.Windows.Forms.Application.ExecutablePath.ToString();
+            string fullPath = System.Windows.Forms.Application.ExecutablePath;
             string filePath = fullPath.Substring(0, fullPath.Length - appName.Length - 4) + "debug.txt";
             logger.filePath = filePath;
         }

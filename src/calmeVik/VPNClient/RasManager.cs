@@ -13,7 +13,7 @@ namespace calmeVik.VPNClient
     {
         private Logger logger = new Logger();
         private string appName = Assembly.GetExecutingAssembly().GetName().Name;
-        private string appPath = System.Windows.Forms.Application.ExecutablePath.ToString();
+        private string appPath = System.Windows.Forms.Application.ExecutablePath;
         private int _debugLevelNew = 0;
         public int DebugLevelNew
         { get { return _debugLevelNew; } set { _debugLevelNew = value; } }
@@ -315,7 +315,7 @@ namespace calmeVik.VPNClient
 
         private void StartLogger()
         {
-            string fullPath = System.Windows.Forms.Application.ExecutablePath.ToString();
+            string fullPath = System.Windows.Forms.Application.ExecutablePath;
             string filePath = fullPath.Substring(0, fullPath.Length - appName.Length - 4) + "debug.txt";
             logger.filePath = filePath;
         }
